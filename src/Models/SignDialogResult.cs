@@ -1,0 +1,6 @@
+namespace EImza.Models;
+
+/// <summary>
+/// Wraps one SignResultData value.
+/// </summary>
+public record SignDialogResult(SignResultData SignData);
