@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.Labs.Gif;
 using Avalonia.Media;
 using Avalonia.Threading;
 using EImza.Models;
@@ -39,6 +40,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        WaitingGif.Source = GifStreamSource.FromUriString("avares://E-Imza/Assets/rope.gif");
 
         RequestList.SelectionChanged += (_, _) =>
         {
