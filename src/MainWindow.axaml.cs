@@ -234,7 +234,8 @@ public partial class MainWindow : Window
             try
             {
                 var ctx = await _httpListener.GetContextAsync();
-                HandleHttpRequest(ctx);
+                try { HandleHttpRequest(ctx); }
+                catch (Exception) { ctx.Response.Abort(); }
             }
             catch (ObjectDisposedException) { break; }
             catch (HttpListenerException) { break; }

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using Avalonia;
@@ -102,7 +103,7 @@ public class MainWindowTests
         var window = Open();
         try
         {
-            using var http = new HttpClient();
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
             var version = await http.GetAsync("http://localhost:6076/version");
             Assert.Equal(HttpStatusCode.OK, version.StatusCode);
             var expected = typeof(MainWindow).Assembly.GetName().Version!.ToString(3);
@@ -111,6 +112,14 @@ public class MainWindowTests
             var other = await http.GetAsync("http://localhost:6076/other");
             Assert.Equal(HttpStatusCode.NotFound, other.StatusCode);
             Assert.Equal("{\"error\":\"Not found\"}", await other.Content.ReadAsStringAsync());
+
+            // Clients that leave before their answer is written do not stop the API.
+            for (var i = 0; i < 10; i++)
+            {
+                using var client = new TcpClient("127.0.0.1", 6076) { LingerState = new LingerOption(true, 0) };
+                client.GetStream().Write("GET /version HTTP/1.1\r\nHost: localhost\r\n\r\n"u8);
+            }
+            Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("http://localhost:6076/version")).StatusCode);
         }
         finally { window.Close(); }
     }
