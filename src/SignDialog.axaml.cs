@@ -145,7 +145,7 @@ public class SignDialog : Window
 
     private void StartPolling()
     {
-        if (_pollTimer != null) return;
+        if (_pollTimer != null || _closed) return;
         _pollTimer = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
         _pollTimer.Tick += (_, _) => LoadCertificates();
         _pollTimer.Start();
@@ -158,6 +158,7 @@ public class SignDialog : Window
     }
 
     private bool _isSigning;
+    private bool _closed;
 
     private async void OnSign(object? sender, RoutedEventArgs e)
     {
@@ -189,9 +190,8 @@ public class SignDialog : Window
         }
         finally
         {
-            // The flag is cleared before the result is handled. The button is re-enabled only by
-            // UpdateSignButton at the end.
-            _isSigning = false;
+            // The flag stays set until the result is handled, PIN check included. The button is
+            // re-enabled only by UpdateSignButton at the end.
             SignButton.Content = "İmzala";
         }
 
@@ -236,6 +236,7 @@ public class SignDialog : Window
         AddNotification(msg, Avalonia.Media.Brushes.Tomato);
         PinInput.Text = "";
         PinInput.Focus();
+        _isSigning = false;
         StartPolling();
         UpdateSignButton();
     }
@@ -261,7 +262,9 @@ public class SignDialog : Window
 
     protected override void OnClosed(EventArgs e)
     {
-        // Polling stops before the worker client is disposed, so no later tick uses it.
+        // Polling stops before the worker client is disposed and cannot start again, so no later
+        // tick uses it.
+        _closed = true;
         StopPolling();
         _workerClient.Dispose();
         base.OnClosed(e);

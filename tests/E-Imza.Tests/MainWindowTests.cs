@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Security.Cryptography.Pkcs;
 using System.Text;
+using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
@@ -10,6 +12,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using EImza;
+using EImza.Models;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(EImza.Tests.TestApp))]
@@ -24,9 +27,10 @@ public static class TestApp
 }
 
 /// <summary>
-/// MainWindow as Program creates it; a ClientWebSocket and an HttpClient play the web page.
+/// MainWindow as Program creates it; a ClientWebSocket and an HttpClient play the web page, and
+/// the fixture's SoftHSM2 token the dongle.
 /// </summary>
-public class MainWindowTests
+public class MainWindowTests(WorkerFixture token) : IClassFixture<WorkerFixture>
 {
     private const string Invalid = "{\"event\":\"sign-result\",\"data\":{\"err\":{\"status\":400,\"code\":\"ERR_INVALID_REQUEST\",\"message\":\"hash is required.\"},\"data\":null}}";
     private const string Cancelled = "{\"event\":\"sign-result\",\"data\":{\"err\":{\"status\":403,\"code\":\"ERR_USER_CANCELLED\",\"message\":\"User cancelled the signing request.\"},\"data\":null}}";
@@ -130,25 +134,78 @@ public class MainWindowTests
         var window = Open();
         try
         {
-            var list = Find<ListBox>(window, "RequestList");
             using var ws = await Connect();
-            await Send(ws, "{\"event\":\"sign\",\"data\":{\"hash\":\"abc\"}}");
-            await Until(() => list.Items.Count == 1);
-
-            Find<Button>(window, "SignRequestButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            await Until(() => window.OwnedWindows.Count == 1);
-            var dialog = Assert.IsType<SignDialog>(window.OwnedWindows[0]);
+            var dialog = await OpenDialog(window, ws, "abc");
             Assert.Equal("#1 Numaralı İstek", Find<TextBlock>(dialog, "RequestIdText").Text);
             Assert.Equal("Hash: abc", Find<TextBlock>(dialog, "HashText").Text);
             // No driver lies beside the test assembly, so the dialog waits for a token.
             await Until(() => Find<TextBlock>(dialog, "CertStatus").Text == "Dongle bekleniyor...");
             Assert.Equal("Sertifika bulunamadı", Find<ComboBox>(dialog, "CertCombo").Items[0]);
 
-            Find<Button>(dialog, "CancelButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Click(Find<Button>(dialog, "CancelButton"));
             Assert.Equal(Cancelled, await Receive(ws));
-            await Until(() => list.Items.Count == 0);
+            await Until(() => Find<ListBox>(window, "RequestList").Items.Count == 0);
         }
         finally { window.Close(); }
+    }
+
+    [AvaloniaFact]
+    public async Task SignDialog_WithToken_WrongPinKeepsSignOffWhileChecked_ThenAnswersCms()
+    {
+        token.LinkDriver();
+        var window = Open();
+        try
+        {
+            using var ws = await Connect();
+            var dialog = await OpenDialog(window, ws, "a1b2c3");
+            var combo = Find<ComboBox>(dialog, "CertCombo");
+            await Until(() => combo.IsEnabled);
+            Assert.Equal(["Test Kullanici EC (E-Imza Test CA)", "Test Kullanici RSA (E-Imza Test CA)"], combo.Items.Cast<string>().Order());
+            var pin = Find<TextBox>(dialog, "PinInput");
+            var sign = Find<Button>(dialog, "SignButton");
+
+            pin.Text = "0000";
+            Click(sign);
+            await Until(() => Find<TextBlock>(dialog, "CertStatus").Text == "Doğrulanıyor...");
+            pin.Text = "1";
+            await Task.Delay(100);
+            Assert.False(sign.IsEnabled);
+            await Until(() => pin.Text == "");
+            Assert.Contains(new NotificationItem("PIN hatalı.", Brushes.Tomato), Find<ItemsControl>(dialog, "NotificationList").Items);
+
+            pin.Text = "1234";
+            Click(sign);
+            var reply = JsonNode.Parse(await Receive(ws))!;
+            var cms = new SignedCms();
+            cms.Decode(Convert.FromBase64String(reply["data"]!["data"]!["sign"]!.GetValue<string>()));
+            Assert.Equal("a1b2c3", Encoding.UTF8.GetString(cms.ContentInfo.Content));
+            cms.CheckSignature(verifySignatureOnly: true);
+        }
+        finally { window.Close(); WorkerFixture.UnlinkDriver(); }
+    }
+
+    [AvaloniaFact]
+    public async Task SignDialog_CancelledWhileSigning_StopsPolling()
+    {
+        token.LinkDriver();
+        var window = Open();
+        var errors = Console.Error;
+        try
+        {
+            using var ws = await Connect();
+            var dialog = await OpenDialog(window, ws, "a1b2c3");
+            await Until(() => Find<ComboBox>(dialog, "CertCombo").IsEnabled);
+            Find<TextBox>(dialog, "PinInput").Text = "0000";
+            Click(Find<Button>(dialog, "SignButton"));
+            Click(Find<Button>(dialog, "CancelButton"));
+            Assert.Equal(Cancelled, await Receive(ws));
+
+            var log = new StringWriter();
+            Console.SetError(log);
+            await Task.Delay(3000);
+            Assert.DoesNotContain("Drivers dizini", log.ToString());
+        }
+        finally { Console.SetError(errors); window.Close(); WorkerFixture.UnlinkDriver(); }
     }
 
     private static MainWindow Open()
@@ -157,6 +214,17 @@ public class MainWindowTests
         window.Show();
         return window;
     }
+
+    private static async Task<SignDialog> OpenDialog(MainWindow window, ClientWebSocket ws, string hash)
+    {
+        await Send(ws, "{\"event\":\"sign\",\"data\":{\"hash\":\"" + hash + "\"}}");
+        await Until(() => Find<ListBox>(window, "RequestList").Items.Count == 1);
+        Click(Find<Button>(window, "SignRequestButton"));
+        await Until(() => window.OwnedWindows.Count == 1);
+        return Assert.IsType<SignDialog>(window.OwnedWindows[0]);
+    }
+
+    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     private static T Find<T>(Control root, string name) where T : Control =>
         root.FindControl<T>(name) ?? throw new InvalidOperationException(name);

@@ -33,11 +33,29 @@ public sealed class WorkerFixture : IDisposable
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
-        psi.Environment["SOFTHSM2_CONF"] = Path.Combine(_tokenDir, "softhsm2.conf");
+        psi.Environment["SOFTHSM2_CONF"] = Conf;
         _worker = Process.Start(psi)!;
         _worker.ErrorDataReceived += (_, _) => { };
         _worker.BeginErrorReadLine();
     }
+
+    public string Conf => Path.Combine(_tokenDir, "softhsm2.conf");
+
+    /// <summary>
+    /// Links the driver as Drivers/Linux/libakisp11.so beside the tests, where ProviderDiscovery
+    /// looks, and points the workers this process starts at the token, as stubs/start.sh does.
+    /// </summary>
+    public string LinkDriver()
+    {
+        var dir = Path.Combine(AppContext.BaseDirectory, "Drivers", "Linux");
+        Directory.CreateDirectory(dir);
+        var link = Path.Combine(dir, "libakisp11.so");
+        File.CreateSymbolicLink(link, Driver);
+        Environment.SetEnvironmentVariable("SOFTHSM2_CONF", Conf);
+        return link;
+    }
+
+    public static void UnlinkDriver() => Directory.Delete(Path.Combine(AppContext.BaseDirectory, "Drivers"), true);
 
     public JsonNode Ask(object request) => AskLine(JsonSerializer.Serialize(request));
 
@@ -135,16 +153,13 @@ public class WorkerTests(WorkerFixture worker) : IClassFixture<WorkerFixture>
     [Fact]
     public void ProviderDiscovery_FindsTheDriverUnderDriversLinux()
     {
-        var dir = Path.Combine(AppContext.BaseDirectory, "Drivers", "Linux");
-        Directory.CreateDirectory(dir);
-        var link = Path.Combine(dir, "libakisp11.so");
-        File.CreateSymbolicLink(link, WorkerFixture.Driver);
+        var link = worker.LinkDriver();
         try
         {
             var provider = Assert.Single(ProviderDiscovery.Discover());
             Assert.Equal(("akis", link), (provider.Name, provider.Path));
         }
-        finally { Directory.Delete(Path.Combine(AppContext.BaseDirectory, "Drivers"), true); }
+        finally { WorkerFixture.UnlinkDriver(); }
     }
 
     private byte[] SignHash(JsonNode cert, byte[] hash, string algorithm)
