@@ -43,7 +43,7 @@ internal sealed class Pkcs11Ecdsa : ECDsa
     {
         // Private parameters are never exported; the key stays on the token whatever the flag
         // says.
-        return _pub.ExportParameters(false);
+        return _pub.ExportExplicitParameters(false);
     }
 
     public override ECParameters ExportParameters(bool includePrivateParameters)

@@ -203,10 +203,11 @@ public static class Pkcs11Provider
                 }
                 finally
                 {
-                    // Logout and library disposal may fail on a removed token. Those errors are
-                    // swallowed so they cannot hide the result or exception already on its way.
+                    // Logout, session closing and library disposal may fail on a removed token.
+                    // Those errors are swallowed so they cannot hide the result or exception
+                    // already on its way.
                     try { signingSession.Session.Logout(); } catch { }
-                    signingSession.Session.Dispose();
+                    try { signingSession.Session.Dispose(); } catch { }
                     try { signingSession.Library.Dispose(); } catch { }
                 }
             }
@@ -514,9 +515,9 @@ public static class Pkcs11Provider
                     throw new SigningException(500, "ERR_DRIVER_LOAD_FAILED",
                         $"PKCS#11 sürücüsü yüklenemedi ({Path.GetFileName(dllPath)}): timeout");
                 }
+                tempLibrary = loadedLib;
                 // Rethrown so the catch filters below decide whether to retry.
                 if (loadError is not null) throw loadError;
-                tempLibrary = loadedLib;
                 Log.Info($"PKCS11 {Path.GetFileName(dllPath)} başarılı ({appType}) - {slotCount} slot bulundu");
                 return tempLibrary!;
             }
