@@ -171,7 +171,7 @@ public static class Pkcs11Provider
                     // attempt it falls through to the generic Pkcs11Exception handler.
                     return action(signingSession);
                 }
-                catch (Pkcs11Exception ex) when ((int)ex.RV == Pkcs11Constants.CKR_CRYPTOKI_NOT_INITIALIZED && attempt < MaxRetries)
+                catch (Pkcs11Exception ex) when (ex.RV == CKR.CKR_CRYPTOKI_NOT_INITIALIZED && attempt < MaxRetries)
                 {
                     Log.Warn($"İmzalama sırasında CKR_CRYPTOKI_NOT_INITIALIZED, yeniden deneniyor ({attempt}/{MaxRetries})...");
                     Thread.Sleep(RetryDelayMs);
@@ -181,15 +181,15 @@ public static class Pkcs11Provider
                 {
                     throw;
                 }
-                catch (Pkcs11Exception ex) when ((int)ex.RV == Pkcs11Constants.CKR_TOKEN_NOT_PRESENT || ex.RV == (CKR)0x0032)
+                catch (Pkcs11Exception ex) when (ex.RV == CKR.CKR_TOKEN_NOT_PRESENT || ex.RV == CKR.CKR_DEVICE_REMOVED)
                 {
                     throw new SigningException(404, "ERR_TOKEN_NOT_PRESENT", "Dongle imzalama sırasında çıkarıldı.");
                 }
-                catch (Pkcs11Exception ex) when ((uint)ex.RV == 0x30)
+                catch (Pkcs11Exception ex) when (ex.RV == CKR.CKR_DEVICE_ERROR)
                 {
                     throw new SigningException(500, "ERR_DEVICE_ERROR", "Dongle iletişim hatası. Dongle'ı çıkarıp tekrar takın.");
                 }
-                catch (Pkcs11Exception ex) when ((int)ex.RV == Pkcs11Constants.CKR_USER_NOT_LOGGED_IN)
+                catch (Pkcs11Exception ex) when (ex.RV == CKR.CKR_USER_NOT_LOGGED_IN)
                 {
                     throw new SigningException(401, "ERR_SESSION_EXPIRED", "Oturum sonlandı. Tekrar deneyin.");
                 }
@@ -264,9 +264,9 @@ public static class Pkcs11Provider
                         new SigningException(423, "ERR_PIN_LOCKED", "PIN kilitlendi. Çok fazla hatalı giriş yapıldı."),
                     CKR.CKR_PIN_EXPIRED =>
                         new SigningException(401, "ERR_PIN_EXPIRED", "PIN süresi dolmuş. PIN değiştirilmeli."),
-                    (CKR)48 =>
+                    CKR.CKR_DEVICE_ERROR =>
                         new SigningException(500, "ERR_DEVICE_ERROR", "Dongle iletişim hatası. Dongle'ı çıkarıp tekrar takın."),
-                    CKR.CKR_TOKEN_NOT_PRESENT or (CKR)0x0032 =>
+                    CKR.CKR_TOKEN_NOT_PRESENT or CKR.CKR_DEVICE_REMOVED =>
                         new SigningException(404, "ERR_TOKEN_NOT_PRESENT", "Dongle bulunamadı veya çıkarılmış."),
                     _ =>
                         new SigningException(500, "ERR_LOGIN_FAILED", $"Login hatası: {ex.RV}")
@@ -521,19 +521,19 @@ public static class Pkcs11Provider
                 Log.Info($"PKCS11 {Path.GetFileName(dllPath)} başarılı ({appType}) - {slotCount} slot bulundu");
                 return tempLibrary!;
             }
-            catch (Pkcs11Exception ex) when (((int)ex.RV == Pkcs11Constants.CKR_CRYPTOKI_NOT_INITIALIZED ||
-                                              ex.RV == (CKR)0x0000_0030 ||
-                                              ex.RV == (CKR)0x7 ||
-                                              ex.RV == (CKR)0x6) && attempt < MaxRetries)
+            catch (Pkcs11Exception ex) when ((ex.RV == CKR.CKR_CRYPTOKI_NOT_INITIALIZED ||
+                                              ex.RV == CKR.CKR_DEVICE_ERROR ||
+                                              ex.RV == CKR.CKR_ARGUMENTS_BAD ||
+                                              ex.RV == CKR.CKR_FUNCTION_FAILED) && attempt < MaxRetries)
             {
-                (tempLibrary as IDisposable)?.Dispose();
+                tempLibrary?.Dispose();
                 Log.Warn($"PKCS11 ({Path.GetFileName(dllPath)}): {ex.RV}, yeniden deneniyor ({attempt}/{MaxRetries})...");
                 Thread.Sleep(RetryDelayMs);
                 continue;
             }
             catch (Exception ex) when (ex is not SigningException)
             {
-                (tempLibrary as IDisposable)?.Dispose();
+                tempLibrary?.Dispose();
                 Log.Error($"PKCS11 ({Path.GetFileName(dllPath)}): {ex.GetType().Name}: {ex.Message}");
                 if (ex.InnerException is not null)
                     Log.Error($"  InnerException: {ex.InnerException.GetType().Name}: {ex.InnerException.Message}");
