@@ -149,8 +149,8 @@ public partial class MainWindow : Window
         var request = new SignRequest { Id = id, Socket = socket, Hash = hash };
         _requests.Add(request);
 
-        var short_ = hash.Length > 16 ? hash[..16] + "..." : hash;
-        RequestList.Items.Add($"#{id}  {short_}");
+        var shortHash = hash.Length > 16 ? hash[..16] + "..." : hash;
+        RequestList.Items.Add($"#{id}  {shortHash}");
         if (RequestList.SelectedIndex < 0)
             RequestList.SelectedIndex = 0;
 
