@@ -6,13 +6,12 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml;
 using EImza.Models;
 using EImza.Pkcs11;
 
 namespace EImza;
 
-public class SignDialog : Window
+public partial class SignDialog : Window
 {
     private Avalonia.Threading.DispatcherTimer? _pollTimer;
     private bool _initialLoadDone;
@@ -268,32 +267,5 @@ public class SignDialog : Window
         StopPolling();
         _workerClient.Dispose();
         base.OnClosed(e);
-    }
-
-    internal TextBlock RequestIdText;
-    internal TextBlock CertStatus;
-    internal TextBlock HashText;
-    internal ComboBox CertCombo;
-    internal ProgressBar LoadingBar;
-    internal TextBox PinInput;
-    internal Button CancelButton;
-    internal Button SignButton;
-    internal ItemsControl NotificationList;
-
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-        RequestIdText = this.FindNameScope()?.Find<TextBlock>("RequestIdText");
-        CertStatus = this.FindNameScope()?.Find<TextBlock>("CertStatus");
-        HashText = this.FindNameScope()?.Find<TextBlock>("HashText");
-        CertCombo = this.FindNameScope()?.Find<ComboBox>("CertCombo");
-        LoadingBar = this.FindNameScope()?.Find<ProgressBar>("LoadingBar");
-        PinInput = this.FindNameScope()?.Find<TextBox>("PinInput");
-        CancelButton = this.FindNameScope()?.Find<Button>("CancelButton");
-        SignButton = this.FindNameScope()?.Find<Button>("SignButton");
-        NotificationList = this.FindNameScope()?.Find<ItemsControl>("NotificationList");
     }
 }
