@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Threading;
 using EImza.Models;
 using EImza.Pkcs11;
 
@@ -13,7 +16,7 @@ namespace EImza;
 
 public partial class SignDialog : Window
 {
-    private Avalonia.Threading.DispatcherTimer? _pollTimer;
+    private DispatcherTimer? _pollTimer;
     private bool _initialLoadDone;
     private readonly string _hash;
     public SignDialogResult? Result { get; private set; }
@@ -41,7 +44,7 @@ public partial class SignDialog : Window
     }
 
     private List<CertificateInfo> _certificates = new();
-    private readonly System.Collections.ObjectModel.ObservableCollection<NotificationItem> _notifications = new();
+    private readonly ObservableCollection<NotificationItem> _notifications = new();
     private readonly Pkcs11WorkerClient _workerClient = new();
 
     private bool _isLoading;
@@ -59,9 +62,9 @@ public partial class SignDialog : Window
             // Warnings are posted to the UI thread because AddNotification changes the bound
             // collection.
             var certs = await CertificateLoader.LoadWithFallback(providers, _workerClient,
-                warning => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-                    AddNotification(warning, new Avalonia.Media.SolidColorBrush(
-                        Avalonia.Media.Color.Parse("#FFA500")))));
+                warning => Dispatcher.UIThread.Post(() =>
+                    AddNotification(warning, new SolidColorBrush(
+                        Color.Parse("#FFA500")))));
 
             var sigNames = certs.Select(c => c.CommonName + " (" + c.Issuer + ")").ToList();
             var existingSigs = _certificates.Select(c => c.CommonName + " (" + c.Issuer + ")").ToList();
@@ -78,9 +81,9 @@ public partial class SignDialog : Window
                 var added = sigNames.Except(existingSigs).ToList();
                 var removed = existingSigs.Except(sigNames).ToList();
                 foreach (var name in added)
-                    AddNotification($"Yeni dongle algılandı: {name}", Avalonia.Media.Brushes.LimeGreen);
+                    AddNotification($"Yeni dongle algılandı: {name}", Brushes.LimeGreen);
                 foreach (var name in removed)
-                    AddNotification($"Dongle çıkarıldı: {name}", Avalonia.Media.Brushes.Tomato);
+                    AddNotification($"Dongle çıkarıldı: {name}", Brushes.Tomato);
             }
 
             _initialLoadDone = true;
@@ -121,13 +124,13 @@ public partial class SignDialog : Window
         finally { _isLoading = false; }
     }
 
-    private void AddNotification(string message, Avalonia.Media.IBrush color)
+    private void AddNotification(string message, IBrush color)
     {
         var item = new NotificationItem(message, color);
         _notifications.Add(item);
         // Each notice gets its own timer and is removed by reference after 3 s, so equal messages
         // expire independently.
-        var timer = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
         timer.Tick += (_, _) =>
         {
             timer.Stop();
@@ -145,7 +148,7 @@ public partial class SignDialog : Window
     private void StartPolling()
     {
         if (_pollTimer != null || _closed) return;
-        _pollTimer = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+        _pollTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
         _pollTimer.Tick += (_, _) => LoadCertificates();
         _pollTimer.Start();
     }
@@ -232,7 +235,7 @@ public partial class SignDialog : Window
             : $"Beklenmeyen hata: {signResult.Error!.Message}";
         var detail = signResult.Error is SigningException e3 ? $"{e3.Code} ({e3.Status}): {e3.Message}" : signResult.Error!.GetType().Name + ": " + signResult.Error.Message;
         Log.Error($"[sign] İmzalama hatası: {detail}");
-        AddNotification(msg, Avalonia.Media.Brushes.Tomato);
+        AddNotification(msg, Brushes.Tomato);
         PinInput.Text = "";
         PinInput.Focus();
         _isSigning = false;
